@@ -6,6 +6,22 @@ namespace DatabaseSynchronizer
 {
     public class Lib
     {
+        public const string IDS_RGetColumns = "IDS_RGetColumns";
+        public const string IDS_RCSelectColumns = "IDS_RCSelectColumns";
+        public const string IDS_CCreatesp2b = "IDS_CCreatesp2b";
+
+        /// <summary>
+        /// The product's upgrade scripts, looked up by their IDS_ names.
+        /// </summary>
+        public static class Resources
+        {
+            public static string GetString(string name)
+            {
+                // The scripts are not in the sources, so every name reads as an empty script.
+                return "";
+            }
+        }
+
         public static bool IsAutoUpdate = false;
         public static string DataLogicName = "LATTOR";
         private static string FileName = "Accounting";

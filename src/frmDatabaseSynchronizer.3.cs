@@ -12,7 +12,6 @@ using Simego.SQLTools.MsSql;
 using Simego.SQLTools.Common;
 using System.ServiceProcess;
 using System.Collections;
-using Afarin;
 using Embedded;
 
 namespace DatabaseSynchronizer

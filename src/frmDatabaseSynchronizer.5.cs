@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Management;
 using System.Windows.Forms;
-using DatabaseSynchronizer.Properties;
 using Embedded;
 using Ionic.Zip;
 using Microsoft.VisualBasic;

@@ -1,6 +1,5 @@
 namespace DatabaseSynchronizer
 {
-    using TeltevelLib;
     using Embedded;
     using Ionic.Zip;
     using Microsoft.VisualBasic;
@@ -60,7 +59,7 @@ namespace DatabaseSynchronizer
         {
             try
             {
-                string Connection = StringTable.GetString(22523) + db1 + StringTable.GetString(23131);
+                string Connection = StringTable.GetString(22523) + DatabaseName + StringTable.GetString(23131);
                 DataTable dt = DataTier.GetTableData(Connection, Connectionstr2);
             }
             catch (System.Exception e)
@@ -71,7 +70,7 @@ namespace DatabaseSynchronizer
         {
             try
             {
-                string Connection = StringTable.GetString(23449) + db1 + StringTable.GetString(23965) + db1 + StringTable.GetString(24555) + db1 + StringTable.GetString(25107);
+                string Connection = StringTable.GetString(23449) + DatabaseName + StringTable.GetString(23965) + DatabaseName + StringTable.GetString(24555) + DatabaseName + StringTable.GetString(25107);
                 DataTable dt = DataTier.GetTableData(Connection, Connectionstr2);
             }
             catch (System.Exception e)
@@ -81,7 +80,7 @@ namespace DatabaseSynchronizer
 
         /// <summary>
         /// Does nothing once Finished is set. The source and target servers share one connection,
-        /// so db1 and db2 are read from the same server.
+        /// so DatabaseName and Database2 are read from the same server.
         /// </summary>
         private void ConnectAndLoadDatabases(object sender, EventArgs e)
         {
@@ -97,8 +96,8 @@ namespace DatabaseSynchronizer
             MsSrvConn.TestConnection();
             targetServer = sourceServer;
 
-            sourceDatabase = (MsSqlDatabase)sourceServer.Databases[db1];
-            targetDatabase = (MsSqlDatabase)targetServer.Databases[db2];
+            sourceDatabase = (MsSqlDatabase)sourceServer.Databases[DatabaseName];
+            targetDatabase = (MsSqlDatabase)targetServer.Databases[Database2];
 
             string qry = "";
 
@@ -230,7 +229,7 @@ namespace DatabaseSynchronizer
             LoadDatabaseStatus();
             try
             {
-                string qry = StringTable.GetString(25991) + db1 + StringTable.GetString(26569) + db1 + StringTable.GetString(27965);
+                string qry = StringTable.GetString(25991) + DatabaseName + StringTable.GetString(26569) + DatabaseName + StringTable.GetString(27965);
                 DataTable MyAccountingInformation_IntendedNumber = DataTier.GetTableData(qry, Connectionstr2);
             }
             catch { }
@@ -420,7 +419,7 @@ namespace DatabaseSynchronizer
             string qry = StringTable.GetString(44790);
             DataTable dt = DataTier.GetTableData(qry, Connectionstr2);
 
-            qry = StringTable.GetString(44922) + db1 + StringTable.GetString(45412);
+            qry = StringTable.GetString(44922) + DatabaseName + StringTable.GetString(45412);
             DataTable dt2 = DataTier.GetTableData(qry, Connectionstr2);
         }
 
@@ -502,8 +501,8 @@ namespace DatabaseSynchronizer
                 return;
             }
 
-            qry = StringTable.GetString(2126) + db2 + StringTable.GetString(2195) + targetDatabase.Files[0].Name + StringTable.GetString(2294) + Lib.DataLogicName + StringTable.GetString(2323) +
-                db2 + StringTable.GetString(2195) + targetDatabase.Files[1].Name + StringTable.GetString(2294) + Lib.DataLogicName + StringTable.GetString(2420);
+            qry = StringTable.GetString(2126) + Database2 + StringTable.GetString(2195) + targetDatabase.Files[0].Name + StringTable.GetString(2294) + Lib.DataLogicName + StringTable.GetString(2323) +
+                Database2 + StringTable.GetString(2195) + targetDatabase.Files[1].Name + StringTable.GetString(2294) + Lib.DataLogicName + StringTable.GetString(2420);
             DataTable dt = DataTier.GetTableData(qry, Connectionstr2);
 
         }
@@ -517,15 +516,15 @@ namespace DatabaseSynchronizer
             DataTable dt;
             try
             {
-                dt = DataTier.GetTableData(StringTable.GetString(45712) + db1 + StringTable.GetString(45870), Connectionstr2);
+                dt = DataTier.GetTableData(StringTable.GetString(45712) + DatabaseName + StringTable.GetString(45870), Connectionstr2);
 
                 foreach (DataRow dr in dt.Rows)
                 {
-                    string qry = StringTable.GetString(46096) + db1 + StringTable.GetString(56852) + dr[StringTable.GetString(56967)];
+                    string qry = StringTable.GetString(46096) + DatabaseName + StringTable.GetString(56852) + dr[StringTable.GetString(56967)];
 
                     DataTable dt2 = DataTier.GetTableData(qry, Connectionstr2);
                 }
-                string qry2 = StringTable.GetString(56980) + db1 + StringTable.GetString(74292);
+                string qry2 = StringTable.GetString(56980) + DatabaseName + StringTable.GetString(74292);
 
                 DataTable dt3 = DataTier.GetTableData(qry2, Connectionstr2);
             }
@@ -540,7 +539,7 @@ namespace DatabaseSynchronizer
 
         private void LoadLegacyTables()
         {
-            string qry = StringTable.GetString(77620) + db1 + StringTable.GetString(78406);
+            string qry = StringTable.GetString(77620) + DatabaseName + StringTable.GetString(78406);
             DataTable dt = DataTier.GetTableData(qry, Connectionstr2);
         }
 

@@ -9,7 +9,7 @@ using System.ServiceProcess.Design;
 using System.Linq;
 using Simego.SQLTools.Common;
 using Simego.SQLTools.MsSql;
-using Lib;
+using static DatabaseSynchronizer.Lib;
 using Ionic.Zip;
 
 
@@ -460,15 +460,15 @@ namespace DatabaseSynchronizer
         /// </summary>
         private void UpdateVersionTable()
         {
-            string SQLQuery = Lib.Resources.GetString(Lib.Lib.IDS_RGetColumns);
+            string SQLQuery = Lib.Resources.GetString(Lib.IDS_RGetColumns);
             DataTable dtCol1 = DataTier.GetTableData(SQLQuery, this.Connectionstr2);
             // The Rows.Count test must come first, because || stops there and Rows[0] is never
             // read on an empty result. The script runs when the query returns no rows or when the
             // first cell's text differs from IDS_RCSelectColumns. It does not run when the two
             // strings are equal.
-            if (dtCol1.Rows.Count == 0 || dtCol1.Rows[0][0].ToString() != Lib.Lib.IDS_RCSelectColumns)
+            if (dtCol1.Rows.Count == 0 || dtCol1.Rows[0][0].ToString() != Lib.IDS_RCSelectColumns)
             {
-                SQLQuery = Resources.GetString(Lib.Lib.IDS_CCreatesp2b);
+                SQLQuery = Resources.GetString(Lib.IDS_CCreatesp2b);
                 // GetTableData is used here only to execute the script, and the returned table is
                 // discarded.
                 DataTier.GetTableData(SQLQuery, this.Connectionstr2);

@@ -3,7 +3,7 @@ using System.Text;
 using System.Windows.Forms;
 using System.Data;
 using System.Data.SqlClient;
-using TeltevelLib;
+using StringResources = Embedded;
 using Microsoft.Win32;
 using Microsoft.VisualBasic;
 using Ionic.Zip;
@@ -69,7 +69,7 @@ namespace DatabaseSynchronizer
             {
                 ProgressTracker dbleft = pendingJobs.First();
                 dbleft.StartMonitoring(sender, e);
-                StartBackup(dbleft.Owner.db2);
+                StartBackup(dbleft.Owner.Database2);
                 dbleft.Worker.RunWorkerAsync(dbleft);
             }
         }
@@ -186,6 +186,11 @@ namespace DatabaseSynchronizer
         private void OnExitClick(object sender, EventArgs e)
         {
             Close();
+        }
+
+        private void OnBackClick(object sender, EventArgs e)
+        {
+            wizardTabs.SelectedIndex--;
         }
 
         private void OnTabChanged(object sender, EventArgs e)

@@ -214,8 +214,8 @@ namespace DatabaseSynchronizer
                                 dtTmp.Rows.Add(row.ItemArray);
                         }
                         else if(dtPro.Rows[0]["schema_id"].ToString().ToUpper() != Lib.DataLogicName.ToUpper() + "p")
-                            if (dtTmp.Rows.Cast<DataRow>().Any(filter.MatchesPrimaryKeyCopy))
-                                dtTmp.Rows.Cast<DataRow>().First(filter.MatchesPrimaryKeyAgain).Delete();
+                            if (dtTmp.Rows.Cast<DataRow>().Any(filter.MatchesPrimaryKey))
+                                dtTmp.Rows.Cast<DataRow>().First(filter.MatchesPrimaryKey).Delete();
                     }
                 } catch
                 {

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.Data.SqlClient;
 using System.Drawing;
 using System.ServiceProcess;
-using SimegoSQLTools;
 using System.Data;
 using System.Diagnostics;
 using System.Management;
@@ -87,7 +86,7 @@ namespace DatabaseSynchronizer
             {
                 if (databaseRadio.Checked)
                 {
-                    AfarinLib.BackupTimer.ReadAfarinLibProducts();
+                    ReadAfarinLibProducts();
                     try
                     {
                         // Waits up to 2000 ms for connectivity, then calls the web lookup. Its

@@ -1,0 +1,21 @@
+using System;
+
+namespace DatabaseSynchronizer
+{
+    /// <summary>
+    /// Failures of statements run on worker threads are logged, not shown, so a failing step does
+    /// not stop the run behind a message box.
+    /// </summary>
+    public static class Error
+    {
+        /// <summary>
+        /// The install folder being updated, written into each logged failure.
+        /// </summary>
+        public static string AccountingExePath = "";
+
+        public static void Handle(string place, Exception ex)
+        {
+            Logger.Log(place + " (" + AccountingExePath + "): " + ex.Message);
+        }
+    }
+}
