@@ -9,13 +9,13 @@ namespace DatabaseSynchronizer
     public static class Error
     {
         /// <summary>
-        /// The install folder being updated, written into each logged failure.
+        /// The install folder the sync run is updating.
         /// </summary>
         public static string AccountingExePath = "";
 
         public static void Handle(string place, Exception ex)
         {
-            Logger.Log(place + " (" + AccountingExePath + "): " + ex.Message);
+            Logger.Log(place + ": " + ex.Message);
         }
     }
 }
