@@ -6,6 +6,6 @@ cd "$(dirname "$0")/.."
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1 MONO_IOMAP=all
 
 install_missing
-dotnet build DatabaseSynchronizer.csproj -v quiet -nologo
+dotnet build DatabaseSynchronizer.csproj -v quiet -nologo -clp:ErrorsOnly
 seed_registry
 with_display mono bin/Debug/net48/DatabaseSynchronizer.exe

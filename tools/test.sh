@@ -7,7 +7,7 @@ cd "$(dirname "$0")/.."
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1 MONO_IOMAP=all
 
 install_missing
-dotnet build tests/DatabaseSynchronizer.Tests/DatabaseSynchronizer.Tests.csproj -v quiet -nologo
+dotnet build tests/DatabaseSynchronizer.Tests/DatabaseSynchronizer.Tests.csproj -v quiet -nologo -clp:ErrorsOnly
 seed_registry
 bash stubs/SqlServer/server.sh start
 trap 'bash stubs/SqlServer/server.sh stop' EXIT

@@ -146,7 +146,7 @@ namespace DatabaseSynchronizer.Tests
             Assert.Equal(2, tables.Count);
             Assert.Equal(3, tables[1].Rows[0]["c"]);
             // The case-sensitive "Select" is removed before the batch runs.
-            Assert.Equal(0, DataTier.GetTablesData("Select 1 AS [a]", database.ConnectionString()).Count);
+            Assert.Empty(DataTier.GetTablesData("Select 1 AS [a]", database.ConnectionString()));
         }
 
         [Fact]
