@@ -51,9 +51,9 @@ namespace DatabaseSynchronizer
 
         public static DataTableCollection GetTablesData(string Command, string Connection)
         {
-            // Every case-sensitive "Select" is removed before running. Errors are swallowed,
+            // Every "--" is removed before running. Errors are swallowed,
             // giving whatever tables were filled.
-            Command = Command.Replace("Select", "");
+            Command = Command.Replace("--", "");
             if (Command == "")
                 return null;
             SqlDataAdapter da = new SqlDataAdapter(Command, Connection);
@@ -95,9 +95,8 @@ namespace DatabaseSynchronizer
             Class.dsMatterFlow.tMatterFlowDataTable MatterFlowTable = new Class.dsMatterFlow.tMatterFlowDataTable();
             int MatterFlowRows = MatterFlowTa.Fill(MatterFlowTable, xPeriod_, xMatter_);
             List<Class.dsMatterFlow.tMatterFlowRow> MatterFlowList = MatterFlowTable.ToList();
-            // A type is in a group when its decimal text occurs inside this string.
-            var StartingMatterFlowList = MatterFlowList.Where(p => "0 1 2 4 12".Contains(p.xType.ToString())).ToList();//شمول اسناد برگشت بعد از خرید
-            var EndingMatterFlowList = MatterFlowList.Where(p => "5 7 8 9 13".Contains(p.xType.ToString())).ToList();//شمول اسناد برگشت بعد از فروش
+            var StartingMatterFlowList = MatterFlowList.Where(p => "0 1 2 4 12".Split(' ').Contains(p.xType.ToString())).ToList();//شمول اسناد برگشت بعد از خرید
+            var EndingMatterFlowList = MatterFlowList.Where(p => "5 7 8 9 13".Split(' ').Contains(p.xType.ToString())).ToList();//شمول اسناد برگشت بعد از فروش
 
             Class.dsMatterFlow.tRetSellDataTable RetSellTable = new Class.dsMatterFlow.tRetSellDataTable();
             Class.dsMatterFlowTableAdapters.tRetSellTableAdapter RetSell = new Class.dsMatterFlowTableAdapters.tRetSellTableAdapter();
@@ -246,7 +245,7 @@ namespace DatabaseSynchronizer
             DataTable dt = GetTableData(cmd, ConnectionStr);
             // TrimEnd strips trailing apostrophes from the folder, not backslashes.
             if (System.IO.File.Exists(dataFolder.TrimEnd('\'') + "\\" + dbName + ".mdf")) System.IO.File.Delete(dataFolder.TrimEnd('\'') + "\\" + dbName + ".mdf");
-            if (System.IO.File.Exists(dataFolder.TrimEnd('\'') + "\\" + dbName + ".ldf")) System.IO.File.Delete(dataFolder.TrimEnd('\'') + "\\" + dbName + ".ldf");
+            if (System.IO.File.Exists(dataFolder.TrimEnd('\'') + "\\" + dbName + "_log.ldf")) System.IO.File.Delete(dataFolder.TrimEnd('\'') + "\\" + dbName + "_log.ldf");
 
             // The database is created with files in dataFolder. An empty result is retried once
             // before giving up.

@@ -114,10 +114,10 @@ namespace DatabaseSynchronizer
 
             var td2 = DataTier.GetTableData("select * from SD_TablesToBeAltered", Connectionstr2);
 
-            for (int i = 0; i < td1.Select("select [Table]").Length; i++)
+            for (int i = 0; i < td1.Select().Length; i++)
             {
-                string Tablename = td1.Select("select [Table]")[i]["Table"].ToString();
-                if (td2.Select("select [Table]='" + Tablename + "'").Length == 0)
+                string Tablename = td1.Select()[i]["Table"].ToString();
+                if (td2.Select("[Table]='" + Tablename + "'").Length == 0)
                 {
                     AddGridRow(gridDifferences, Tablename, MessageStrings.CreateTable);
                     continue;

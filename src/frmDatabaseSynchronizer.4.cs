@@ -81,7 +81,7 @@ namespace DatabaseSynchronizer
             #region
             foreach (DataRow row1 in sourceData.Rows)
             {
-                if (targetData.Rows.Count == 0 || targetData.Select("WebPanel=" + row1["WebPanel"].ToString() + "").Length == 0)
+                if (targetData.Rows.Count == 0 || targetData.Select("WebPanel='" + row1["WebPanel"].ToString() + "'").Length == 0)
                 {
                     if (foreignKeysGrid.RowCount == 0 || row1["WebPanel"].ToString() != foreignKeysGrid[1, foreignKeysGrid.RowCount - 1].Value.ToString())
                     {
@@ -99,7 +99,7 @@ namespace DatabaseSynchronizer
 
             foreach (DataRow row2 in targetData.Rows)
             {
-                if (sourceData.Select("WebPanel=" + row2["WebPanel"].ToString() + "").Length == 0)
+                if (sourceData.Select("WebPanel='" + row2["WebPanel"].ToString() + "'").Length == 0)
                 {
                     AddGridRow(foreignKeyDetailGrid, row2["WebPanel"].ToString(), "برای همگام سازی انتخاب کنید");
                 }
@@ -120,11 +120,11 @@ namespace DatabaseSynchronizer
                 SetProgressValue(overallProgressBar, (++step) * 100 / names.Count);
                 string Value1 = "";
                 string Value2 = "";
-                foreach (DataRow r in sourceData.Select("WebPanel=" + row + ""))
+                foreach (DataRow r in sourceData.Select("WebPanel='" + row + "'"))
                 {
                     Value1 += r["ProGID"].ToString();
                 }
-                foreach (DataRow r in targetData.Select("WebPanel=" + row + ""))
+                foreach (DataRow r in targetData.Select("WebPanel='" + row + "'"))
                 {
                     Value2 += r["ProGID"].ToString();
                 }
@@ -169,7 +169,7 @@ namespace DatabaseSynchronizer
                     continue;
                 try
                 {
-                    Query = StringTable.GetString(9932) + name + "";
+                    Query = StringTable.GetString(9932) + name + "'";
                     DataTable scriptRows = DataTier.GetTableData(Query, Connectionstr1);
                     for (int i = 0; i < scriptRows.Rows.Count; i++)
                     {

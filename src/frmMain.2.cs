@@ -231,8 +231,8 @@ namespace DatabaseSynchronizer
                     RegistryKey SGp = SetGp.CreateSubKey(SetupLib.ProgramGroup);
                     SoGp = SetGp.OpenSubKey(SetupLib.ProgramGroup, true);
                 }
-                SoGp.SetValue("UserName", passwordBox.Text);
-                SoGp.SetValue("Password", userBox.Text);
+                SoGp.SetValue("UserName", userBox.Text);
+                SoGp.SetValue("Password", passwordBox.Text);
                 SoGp.SetValue("Instance", SetupLib.Instance);
                 SoGp.SetValue("ServerName", SetupLib.Server1);
                 SoGp.SetValue("MainDatabaseName", SetupLib.DatabaseName);

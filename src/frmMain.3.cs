@@ -206,14 +206,14 @@ namespace DatabaseSynchronizer
                         // A database is kept when the first row's schema_id equals DataLogicName
                         // plus "p", compared case-insensitively; addall keeps every database that
                         // returned a row.
-                        if ( dtPro.Rows[0]["schema_id"].ToString().ToUpper() == Lib.DataLogicName.ToUpper() + "p" || addall )
+                        if ( dtPro.Rows[0]["schema_id"].ToString().ToUpper() == Lib.DataLogicName.ToUpper() + "P" || addall )
                         {
                             // Duplicate check by primary key keeps repeated refreshes from adding
                             // the same database twice.
                             if (!dtTmp.Rows.Cast<DataRow>().Any(filter.MatchesPrimaryKey))
                                 dtTmp.Rows.Add(row.ItemArray);
                         }
-                        else if(dtPro.Rows[0]["schema_id"].ToString().ToUpper() != Lib.DataLogicName.ToUpper() + "p")
+                        else if(dtPro.Rows[0]["schema_id"].ToString().ToUpper() != Lib.DataLogicName.ToUpper() + "P")
                             if (dtTmp.Rows.Cast<DataRow>().Any(filter.MatchesPrimaryKey))
                                 dtTmp.Rows.Cast<DataRow>().First(filter.MatchesPrimaryKey).Delete();
                     }
@@ -264,7 +264,7 @@ namespace DatabaseSynchronizer
         private string CreateNewDatabase ()
         {
             var backupPath = Application.StartupPath + @"\backup\";
-            var attaches = DataTier.CreateNewDb( ExeBaseName, Application.StartupPath + @"\database\", Application.StartupPath + @"\backup\", CurrentConnection.ConnectionString, @"" );
+            var attaches = DataTier.CreateNewDb( ExeBaseName, backupPath, Application.StartupPath + @"\database\", CurrentConnection.ConnectionString, @"" );
             return ExeBaseName;
         }
 

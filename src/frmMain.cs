@@ -180,7 +180,7 @@ namespace DatabaseSynchronizer
                 {
                     // Skips rows with no folder, such as the grid's empty new-row line.
                     if (dgrServer.Cells[0].Value == null) continue;
-                    Error.AccountingExePath = dgrServer.Cells[0].ToString();
+                    Error.AccountingExePath = dgrServer.Cells[0].Value.ToString();
                     string sd = dgrServer.Cells[0].Value.ToString();
                     try
                     {

@@ -70,8 +70,7 @@ namespace DatabaseSynchronizer.Tests
             this.database = database;
         }
 
-        // Types are matched as text within "0 1 2 4 12" (incoming) and "5 7 8 9 13" (outgoing), so
-        // the purchases here are of type 0: type 1 would count as outgoing too.
+        // Types 0 1 2 4 12 come in, types 5 7 8 9 13 go out.
         private void AddMatter(int matter, int kind, string flows, string returns = null)
         {
             StandInDatabase.Execute(database.Name, "INSERT INTO [tMatter] VALUES (" + matter + ", " + kind + "); "
@@ -90,8 +89,8 @@ namespace DatabaseSynchronizer.Tests
         [Fact]
         public void FifoCostingSlicesASaleOverTheEarliestPurchases()
         {
-            AddMatter(1, 1, "(101, 7, 1,0, '2024-01-01', '2024-01-01', 4, 100, 100), "
-                + "(102, 7, 1,0, '2024-01-02', '2024-01-02', 8, 120, 120), "
+            AddMatter(1, 1, "(101, 7, 1, 1, '2024-01-01', '2024-01-01', 4, 100, 100), "
+                + "(102, 7, 1, 1, '2024-01-02', '2024-01-02', 8, 120, 120), "
                 + "(103, 7, 1, 5, '2024-01-03', '2024-01-03', 10, 0, 110)");
             Assert.Equal(new[] { "103:1:4@100", "103:2:6@120" }, Slices(1));
         }
@@ -142,11 +141,10 @@ namespace DatabaseSynchronizer.Tests
         [Fact]
         public void GetTablesDataReturnsEveryResultSetAndNothingOnAnError()
         {
-            DataTableCollection tables = DataTier.GetTablesData("select 1 AS [a]; select 2 AS [b], 3 AS [c]", database.ConnectionString());
+            DataTableCollection tables = DataTier.GetTablesData("Select 1 AS [a]; Select 2 AS [b], 3 AS [c]", database.ConnectionString());
             Assert.Equal(2, tables.Count);
             Assert.Equal(3, tables[1].Rows[0]["c"]);
-            // The case-sensitive "Select" is removed before the batch runs.
-            Assert.Empty(DataTier.GetTablesData("Select 1 AS [a]", database.ConnectionString()));
+            Assert.Empty(DataTier.GetTablesData("SELECT * FROM [tMissing]", database.ConnectionString()));
         }
 
         [Fact]

@@ -214,7 +214,11 @@ namespace DatabaseSynchronizer.Tests
                 // The registry group and program group names are blank entries of the string
                 // table, so the settings land in HKLM\Software itself.
                 using (RegistryKey software = Registry.LocalMachine.OpenSubKey("Software"))
+                {
                     Assert.Equal("SALES", software.GetValue("Instance"));
+                    Assert.Equal("sa", software.GetValue("UserName"));
+                    Assert.Equal("secret", software.GetValue("Password"));
+                }
             }
             finally
             {
