@@ -67,8 +67,7 @@ namespace DatabaseSynchronizer.Tests
         }
 
         /// <summary>
-        /// The main window as Program starts it, shown, with the close question already approved so
-        /// that disposing it asks nothing.
+        /// The main window as Program starts it, shown.
         /// </summary>
         internal static frmMain ShowMainWindow()
         {
@@ -78,6 +77,9 @@ namespace DatabaseSynchronizer.Tests
             return window;
         }
 
+        /// <summary>
+        /// Approves the close question first, so that disposing the window asks nothing.
+        /// </summary>
         internal static void CloseQuietly(frmMain window)
         {
             SetField(window, "closeApproved", true);
