@@ -19,13 +19,13 @@ namespace DatabaseSynchronizer
         {
             // Every "--" is removed from the text, including inside literals. Only text that is
             // empty after this returns null. On a query error, the table is returned as filled so
-            // far after Error.Handle.
+            // far after Error.Handle. Commands have no time limit, as a restore can run for long.
             Command = Command.Replace("--", "");
             if (Command == "")
                 return null;
             SqlDataAdapter da = new SqlDataAdapter(Command, Connection);
             DataTable dt = new DataTable();
-            da.SelectCommand.CommandTimeout = 30;
+            da.SelectCommand.CommandTimeout = 0;
             try
             {
                 da.Fill(dt);
@@ -142,6 +142,7 @@ namespace DatabaseSynchronizer
                     // and this loop is outside the try below.
                     Utilizing.First(p => p.Id == item.xRetSellMatterFlow_).xPrice = item.xSellFifoPrice;
                 }
+                int FirstSlice = MatterFlowFifoList.Count;
                 try
                 {
                     foreach (Class.dsMatterFlow.tRetSellRow item in RetSellListTemp)
@@ -204,7 +205,12 @@ namespace DatabaseSynchronizer
                             MatterFlowFifoList.Add(new FifoAllocation(item.xRetSellMatterFlow_, 1, item.xRetAmount, item.xSellFifoPrice, item.xMatter_));
                     }
                 }
-                catch { continue; }
+                catch
+                {
+                    // A matter that fails midway keeps none of its slices.
+                    MatterFlowFifoList.RemoveRange(FirstSlice, MatterFlowFifoList.Count - FirstSlice);
+                    continue;
+                }
             }
             // FifoAllocation does not override Equals, so Distinct compares references and keeps
             // every entry. A row the typed table rejects is skipped alone.
@@ -238,9 +244,9 @@ namespace DatabaseSynchronizer
         public static bool CreateNewDb(string dbName, string bakPath, string dataFolder, string ConnectionStr, string DataLogicName)
         {
             //delete old files
-            var cmd = "select count(*) [FoundRows]" +
-                   "from sys.databases" +
-                   "where name = '" + SqlLiteral(dbName) + "'" +
+            var cmd = "select count(*) [FoundRows] " +
+                   "from sys.databases " +
+                   "where name = '" + SqlLiteral(dbName) + "' " +
                    "select 'dir "+ SqlLiteral(dbName + "\\"+ dbName + "*.*") + "' cmd";
             DataTable dt = GetTableData(cmd, ConnectionStr);
             // TrimEnd strips trailing apostrophes from the folder, not backslashes.
@@ -259,18 +265,20 @@ namespace DatabaseSynchronizer
                 }
             }
             //BackUp 
-            cmd = " select top 1 Physical_Device_Name from msdb.dbo.BackupMediaFamily " +
+            cmd = " select Physical_Device_Name, file_type [Type], logical_name [name] from msdb.dbo.BackupMediaFamily " +
                           "inner join msdb.dbo.BackupSet on msdb.dbo.BackupSet.media_set_id = msdb.dbo.BackupMediaFamily.media_set_id " +
+                          "inner join msdb.dbo.BackupFile on msdb.dbo.BackupFile.backup_set_id = msdb.dbo.BackupSet.backup_set_id " +
                           "where Physical_Device_Name like '%" + SqlLiteral(bakPath) + "%' " +
-                          "order by backup_set_id desc";
-            // Uses the newest backup entry, by backup_set_id, whose device path contains bakPath.
+                          "order by msdb.dbo.BackupSet.backup_set_id desc";
+            // One row per file of the backup entries whose device path contains bakPath, the
+            // newest entry (by backup_set_id) first, so the first D and L rows name its files.
             dt = GetTableData(cmd, ConnectionStr);
             if (dt.Rows.Count == 0) return false;
             string olddataFile = "";
             string oldlogFile = "";
             try
             {
-                // A missing Type or name column, or no matching row, leaves the logical name
+                // A backup entry without a data (D) or log (L) file leaves that logical name
                 // empty.
                 olddataFile = dt.Select("Type = 'D'")[0]["name"].ToString();
             }
@@ -324,7 +332,7 @@ namespace DatabaseSynchronizer
                  "       FILENAME='" + SqlLiteral(dataFolder.TrimEnd('\'') + "\\" + dbName + ".mdf") + "') " +
                  "    LOG ON (NAME=" + SqlIdentifier(DataLogicName + "_Log") + ", " +
                  "       FILENAME='" + SqlLiteral(dataFolder.TrimEnd('\'') + "\\" + dbName + "_log.ldf") + "') ; " +
-                 "select type from master.sys.databases";
+                 "select name from master.sys.databases";
             dt = GetTableData(cmd, ConnectionStr);
         }
         private static string SqlLiteral(string value)

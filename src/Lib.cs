@@ -62,17 +62,18 @@ namespace DatabaseSynchronizer
 
         public static bool isCurrentOs64Bit()
         {
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Session Manager\\Environment");
-
-            string[] names = rk.GetValueNames();
-            if (!Contains(names, "PROCESSOR_ARCHITECTURE"))
+            using (RegistryKey rk = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Session Manager\\Environment"))
             {
-                return false;
+                string[] names = rk.GetValueNames();
+                if (!Contains(names, "PROCESSOR_ARCHITECTURE"))
+                {
+                    return false;
+                }
+                else if ((rk.GetValue("PROCESSOR_ARCHITECTURE").ToString()).Contains("AMD64"))
+                    return true;
+                else
+                    return false;
             }
-            else if ((rk.GetValue("PROCESSOR_ARCHITECTURE").ToString()).Contains("AMD64"))
-                return true;
-            else
-                return false;
         }
 
         public static void ZipFile(string FilePath, bool ReplaceTheFile)
@@ -97,7 +98,7 @@ namespace DatabaseSynchronizer
             {
                 get {
                     string str = "";
-                    if (Integrity || (UID=="" && PWD==""))
+                    if (Integrity || (string.IsNullOrEmpty(UID) && string.IsNullOrEmpty(PWD)))
                     {
                         str = "Data Source=" + DataSource + ";Initial Catalog=" + Database + ";Trusted_Connection=True";
                     }
@@ -117,6 +118,7 @@ namespace DatabaseSynchronizer
             }
             set {
                 Program = value;
+                _ProgramName = "";
                 switch (Program)
                 {
                     case Lib.Programs.Loan:

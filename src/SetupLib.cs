@@ -33,6 +33,8 @@ namespace DatabaseSynchronizer
 
         [DllImport("kernel32.dll")]
         public static extern void GetSystemInfo(ref SYSTEM_INFO lpSystemInfo);
+        [DllImport("kernel32.dll")]
+        public static extern void GetNativeSystemInfo(ref SYSTEM_INFO lpSystemInfo);
 
         /// <summary>
         /// With no instance the server alone is used; with an instance but no server a fixed table
@@ -76,9 +78,11 @@ namespace DatabaseSynchronizer
         {
             // OpenSubKey returns null for a missing key, and the next line would then throw
             // NullReferenceException.
-            RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Subkey);
-            List<string> ProductList = new List<string>(rk.GetSubKeyNames());
-            return ProductList;
+            using (RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Subkey))
+            {
+                List<string> ProductList = new List<string>(rk.GetSubKeyNames());
+                return ProductList;
+            }
         }
 
         /// <summary>
@@ -88,8 +92,8 @@ namespace DatabaseSynchronizer
         {
             // Throws NullReferenceException when the subkey does not exist; a missing value
             // returns null.
-            RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Subkey);
-            return rk.GetValue(Key);
+            using (RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Subkey))
+                return rk.GetValue(Key);
         }
 
         /// <summary>
@@ -179,12 +183,12 @@ namespace DatabaseSynchronizer
         /// </summary>
         public static eOperatingSystem DeterminateOperatingSystem()
         {
-            // GetSystemInfo reports the native architecture only to native callers; a 32-bit
-            // process on 64-bit Windows sees x86.
+            // GetNativeSystemInfo reports the machine's architecture, also to a 32-bit process on
+            // 64-bit Windows, which GetSystemInfo would tell x86.
             eOperatingSystem os = eOperatingSystem.Unknown;
             SYSTEM_INFO s;
             s = new SYSTEM_INFO();
-            GetSystemInfo(ref s);
+            GetNativeSystemInfo(ref s);
             switch (s.ProcessorInfo.ProcessorArchitecture)
             {
                 case 0:

@@ -41,12 +41,11 @@ namespace DatabaseSynchronizer.Tests
                 Assert.Equal("", Lib.CurrentProgramKey);
                 Assert.Equal("Restaurant", Lib.ExeFileName);
 
-                // The program name is worked out once and kept until it is cleared.
-                Lib.CurrentProgramName = "";
+                // The program name is worked out once for each program chosen.
                 Lib.CurrentProgram = Lib.Programs.Peyk;
                 Assert.Equal("Peyk", Lib.CurrentProgramName);
                 Lib.CurrentProgram = Lib.Programs.Duty;
-                Assert.Equal("Peyk", Lib.CurrentProgramName);
+                Assert.Equal("Duty", Lib.CurrentProgramName);
             }
             finally
             {
