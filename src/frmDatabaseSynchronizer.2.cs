@@ -166,7 +166,7 @@ namespace DatabaseSynchronizer
                         for (int j = 0; j < td.Rows.Count; j++) st += td.Rows[j][0].ToString();
                         if (gridDifferences[2, row.Index].Value.ToString() == MessageStrings.AlterTable)
                         {
-                            DataTable qq = DataTier.GetTableData("update sd_Tablestobealtered set Checksum ='' where [Table]='" + txt, Connectionstr2);
+                            DataTable qq = DataTier.GetTableData("update sd_Tablestobealtered set Checksum ='' where [Table]='" + txt + "'", Connectionstr2);
                         }
 
                         DataTable dt = DataTier.GetTableDataWithoutTryCatch(st, Connectionstr2);

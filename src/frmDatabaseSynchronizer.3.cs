@@ -271,7 +271,7 @@ namespace DatabaseSynchronizer
 							}
 						}
 					}
-					progress += 10 / procedureGrid.RowCount;
+					progress += 10f / procedureGrid.RowCount;
 				}
 				catch (Exception)
 				{

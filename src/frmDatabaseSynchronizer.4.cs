@@ -40,7 +40,7 @@ namespace DatabaseSynchronizer
                 i++;
                 progress2 = (int)(i * 10 / tb.Count);
                 SetLabelText(statusLabel, item.Name);                
-                SetProgressValue(objectProgressBar, (int)((++i) / tb.Count * 50));
+                SetProgressValue(objectProgressBar, (int)(i / tb.Count * 50));
                 bool b = false;
                 foreach (SqlObject item2 in tb2)
                 {
@@ -179,13 +179,13 @@ namespace DatabaseSynchronizer
                     {
                         DataTable cleared = DataTier.GetTableData(StringTable.GetString(9969) + name, Connectionstr2);
                     }
-                    DataTable applied = DataTier.GetTableData(script, Connectionstr2);
+                    DataTable applied = DataTier.GetTableDataWithoutTryCatch(script, Connectionstr2);
                     foreignKeysGrid.Rows[row].DefaultCellStyle.BackColor = Color.LightGreen;
                 }
                 catch (Exception)
                 {
                     foreignKeysGrid.Rows[row].DefaultCellStyle.BackColor = Color.Red;
-                    failedQueries.Add(Query);
+                    failedQueries.Add(script);
                 }
                 progress2 += row * 10 / foreignKeysGrid.RowCount;
             }
@@ -198,7 +198,7 @@ namespace DatabaseSynchronizer
                 {
                     try
                     {
-                        DataTable retried = DataTier.GetTableData(failedQueries[index].ToString(), Connectionstr2);
+                        DataTable retried = DataTier.GetTableDataWithoutTryCatch(failedQueries[index].ToString(), Connectionstr2);
                         failedQueries.Remove(failedQueries[index]);
                         continue;
                     }

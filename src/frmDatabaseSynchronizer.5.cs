@@ -41,8 +41,7 @@ namespace DatabaseSynchronizer
                         if (targetTables.Keys.Contains(tname) && targetTables[tname] != null)
                         {
                             var col_1 = targetTables[tname].Columns[tab_content.Rows[lk]["column_name"].ToString()] as MsSqlColumn;
-                            if (col_1 == null) continue;
-                            if (col_1.Nullable)
+                            if (col_1 != null && col_1.Nullable)
                             {
                                 col_1.Nullable = false;
                                 var sql_obj_name = "ALTER table " + tname + " " + col_1.ScriptAlter();
@@ -209,7 +208,7 @@ namespace DatabaseSynchronizer
             DataTable retr = DataTier.GetTableData(v, Connectionstr2);
             v = "UPDATE " + tname + StringTable.GetString(12807) + tname + StringTable.GetString(12868) + colname + StringTable.GetString(12895) + tname + "." + colname + StringTable.GetString(13000) + (col_n.Identity ? StringTable.GetString(13011) + (col_n.Increment > 0 ? StringTable.GetString(13028) : "") : "");
             DataTable data_aff0 = DataTier.GetTableData(v, Connectionstr2);
-            v = (col_n.Increment > 0 ? "SET IDENTITY_INSERT [dbo]." + tname + " ON" : " ") + "; insert into " + tname + "(" + details + ") values( select top 1 " + details + " FROM [dbo]." + tname + (col_n.Increment > 0 ? "SET IDENTITY_INSERT [dbo]." + tname + StringTable.GetString(13186) : " ") + StringTable.GetString(13199) + tname;
+            v = (col_n.Increment > 0 ? "SET IDENTITY_INSERT [dbo]." + tname + " ON" : " ") + "; insert into " + tname + "(" + details + ") select top 1 " + details + " FROM [dbo]." + tname + (col_n.Increment > 0 ? "; SET IDENTITY_INSERT [dbo]." + tname + StringTable.GetString(13186) : " ") + StringTable.GetString(13199) + tname;
             DataTable data_aff = DataTier.GetTableData(v, Connectionstr2);
         }
 
@@ -239,7 +238,7 @@ namespace DatabaseSynchronizer
                                 String se = "DROP TABLE " + tb;
                                 DataTier.GetTableData(se, Connectionstr2);                                
                             }
-                            DataTable execute = DataTier.GetTableData(last,Connectionstr2);
+                            DataTable execute = DataTier.GetTableDataWithoutTryCatch(last,Connectionstr2);
                             row.DefaultCellStyle.BackColor = Color.LightGreen;                 
                             columnGrid[0, row.Index].Value = false;
                         }

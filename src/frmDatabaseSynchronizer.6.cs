@@ -474,16 +474,16 @@ namespace DatabaseSynchronizer
 
         /// <summary>
         /// Each worker counts itself done, and the one that brings completedWorkerCount level with
-        /// activeSyncCount closes the form; the increment is not atomic, so workers finishing
-        /// together can both read the same count.
+        /// activeSyncCount closes the form; the count is taken atomically, so workers finishing
+        /// together close it once.
         /// </summary>
         private void CalculateMatterFlowWork(object sender, DoWorkEventArgs e)
         {
             string arg = e.Argument.ToString();
             DataTier.CalcMatterFlow(int.Parse(arg), Connectionstr2);
-            completedWorkerCount++;
+            int completed = System.Threading.Interlocked.Increment(ref completedWorkerCount);
 
-            if (activeSyncCount == completedWorkerCount)
+            if (activeSyncCount == completed)
             {
                 closeHandler = new CloseCallback(CloseWhenFinished);
                 closeHandler.Invoke();
