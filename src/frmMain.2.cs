@@ -29,9 +29,9 @@ namespace DatabaseSynchronizer
                 if (dt1.Rows.Count > 0)
                 {
                     string df1 = Directory.GetDirectoryRoot(dt1.Rows[0]["ValueData"].ToString());
-                    if (!Directory.Exists(df1 + @"TeltevelData"))
+                    if (!Directory.Exists(df1 + @"TeltevelData\BackUp"))
                     {
-                        DirectoryInfo di1 = Directory.CreateDirectory(df1 + @"TeltevelData");
+                        DirectoryInfo di1 = Directory.CreateDirectory(df1 + @"TeltevelData\BackUp");
                     }
                     if (Directory.Exists(df1 + @"TeltevelData"))
                         BuPath = df1 + @"TeltevelData\BackUp";
@@ -304,7 +304,7 @@ namespace DatabaseSynchronizer
             get
             {
                 bool boolean = false;
-                Boolean.TryParse(((Lib.isCurrentOs64Bit() ? Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Teltevel\Setup" + Lib.CurrentProgram).GetValue("IsAutoUpdate") : Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Teltevel\Setup" + Lib.CurrentProgram).GetValue("IsAutoUpdate")) ?? StringResources.StringTable.GetString(635608)).ToString(), out boolean);
+                Boolean.TryParse(((Lib.isCurrentOs64Bit() ? Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Teltevel\Setup" + Lib.CurrentProgram)?.GetValue("IsAutoUpdate") : Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Teltevel\Setup" + Lib.CurrentProgram)?.GetValue("IsAutoUpdate")) ?? StringResources.StringTable.GetString(635608)).ToString(), out boolean);
                 return boolean;
             }
             set

@@ -30,9 +30,12 @@ namespace DatabaseSynchronizer
             // Directory.Exists rejects in the caller.
             if ( registryKey == null )
                 return "";
-            if ( registryKey.GetValue( "Location" ) == null )
-                return "";
-            return registryKey.GetValue( "Location" ).ToString();
+            using ( registryKey )
+            {
+                if ( registryKey.GetValue( "Location" ) == null )
+                    return "";
+                return registryKey.GetValue( "Location" ).ToString();
+            }
         }
 
 
@@ -182,9 +185,9 @@ namespace DatabaseSynchronizer
                 try
                 {
                     var CustInfo = "Select * from CustInfo";
-                    // Uses row["Name"] after the possible rename above, so a database renamed from
-                    // ERPConStr is queried under its display name, not its catalog name.
-                    dtCust = DataTier.GetTableData( CustInfo, SetupLib.ConnectionStr( "Initial Catalog=" + row[ "Name" ] ) );
+                    // A database renamed from ERPConStr above is still queried under its catalog
+                    // name.
+                    dtCust = DataTier.GetTableData( CustInfo, SetupLib.ConnectionStr( "Initial Catalog=" + row[ "Name", DataRowVersion.Original ] ) );
                     if ( dtCust.Rows.Count > 0 )
                         row[ "CustName" ] = dtCust.Rows[ 0 ][ "CustName" ].ToString();
                 } catch{}
@@ -200,7 +203,7 @@ namespace DatabaseSynchronizer
                 try
                 {
                     var queryExPro = StringTable.GetString( 636356 );
-                    var dtPro = DataTier.GetTableData( queryExPro, SetupLib.ConnectionStr( "Initial Catalog=" + row[ "Name"].ToString() ) );
+                    var dtPro = DataTier.GetTableData( queryExPro, SetupLib.ConnectionStr( "Initial Catalog=" + row[ "Name", DataRowVersion.Original ].ToString() ) );
                     if ( dtPro.Rows.Count > 0 )
                     {
                         // A database is kept when the first row's schema_id equals DataLogicName
@@ -280,9 +283,8 @@ namespace DatabaseSynchronizer
                       StringTable.GetString( 2814 ) + Lib.DataLogicName + StringTable.GetString( 2897 ) + folder.TrimEnd( '\'' ) + @"\" + objectname +
                       StringTable.GetString( 2970 ) + Lib.DataLogicName + StringTable.GetString( 3100 ) + folder.TrimEnd( '\'' ) + @"\" + objectname +
                       StringTable.GetString( 637074 );
-            // This call uses sqlServer before the null check below, so a null sqlServer fails here
-            // rather than reaching the else branch.
-            var count = DataTier.GetTableData( sql, sqlServer.Connection.GetConnectionString() );
+            // Without sqlServer nothing runs, and the else branch below tells the user.
+            var count = sqlServer == null ? null : DataTier.GetTableData( sql, sqlServer.Connection.GetConnectionString() );
             if ( sqlServer != null )
             {
                 try

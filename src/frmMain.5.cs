@@ -143,9 +143,9 @@ namespace DatabaseSynchronizer
             {
                 Lib.ZipFile(text, true);
             }
-            // The original is deleted only after the companion file with the suffixed name exists,
-            // so a failed zip leaves the backup in place.
-            bool flag2 = File.Exists(text + StringTable.GetString(628140));
+            // The original is deleted only when it was zipped in this run and the companion file
+            // with the suffixed name exists, so a failed or skipped zip leaves the backup in place.
+            bool flag2 = flag && File.Exists(text + StringTable.GetString(628140));
             if (flag2)
             {
                 File.Delete(text);

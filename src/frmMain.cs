@@ -224,6 +224,8 @@ namespace DatabaseSynchronizer
                         Process exeProcess4 = new Process();
                         exeProcess4.StartInfo = classic;
                         exeProcess4.Start();
+                        exeProcess4.BeginOutputReadLine();
+                        exeProcess4.BeginErrorReadLine();
                         exeProcess4.WaitForExit();
                     }
                     catch
@@ -257,6 +259,8 @@ namespace DatabaseSynchronizer
                         Process exeProcess41 = new Process();
                         exeProcess41.StartInfo = classic;
                         exeProcess41.Start();
+                        exeProcess41.BeginOutputReadLine();
+                        exeProcess41.BeginErrorReadLine();
                         exeProcess41.WaitForExit();
                     }
                     catch
@@ -277,7 +281,28 @@ namespace DatabaseSynchronizer
                         }
 
                         System.IO.FileInfo fiFile = new System.IO.FileInfo(sd + StringTable.GetString(1121) + Lib.ExeFileName);
-                        fiFile.MoveTo(sd + StringTable.GetString(630089) + Lib.ExeFileName);
+                        if (fiFile.Exists)
+                            fiFile.MoveTo(sd + StringTable.GetString(630089) + Lib.ExeFileName);
+                    }
+
+                    foreach (Process runningProgram in System.Diagnostics.Process.GetProcesses())
+                    {
+                        // Process names are upper-cased before comparing, so the table entries
+                        // must be upper case to match. A Kill that fails, for example because the
+                        // process already exited or access is denied, is ignored. The programs are
+                        // stopped before the copies below, so their files are no longer locked.
+                        if ((runningProgram.ProcessName.ToUpper() == StringTable.GetString(630169)) || (runningProgram.ProcessName.ToUpper() == StringTable.GetString(630196)) || (runningProgram.ProcessName.ToUpper() == StringTable.GetString(629954)))
+                        {
+                            try
+                            {
+                                runningProgram.Kill();
+                                runningProgram.WaitForExit();
+                            }
+                            catch
+                            {
+
+                            }
+                        }
                     }
 
                     // Copies every .dll and .exe from the setup subfolder, overwriting existing
@@ -290,24 +315,6 @@ namespace DatabaseSynchronizer
                             continue;
 
                         System.IO.File.Copy(System.Windows.Forms.Application.StartupPath + StringTable.GetString(629083) + fileInfo.Name, sd + StringTable.GetString(1121) + fileInfo.Name, true);
-                    }
-
-                    foreach (Process runningProgram in System.Diagnostics.Process.GetProcesses())
-                    {
-                        // Process names are upper-cased before comparing, so the table entries
-                        // must be upper case to match. A Kill that fails, for example because the
-                        // process already exited or access is denied, is ignored.
-                        if ((runningProgram.ProcessName.ToUpper() == StringTable.GetString(630169)) || (runningProgram.ProcessName.ToUpper() == StringTable.GetString(630196)) || (runningProgram.ProcessName.ToUpper() == StringTable.GetString(629954)))
-                        {
-                            try
-                            {
-                                runningProgram.Kill();
-                            }
-                            catch
-                            {
-
-                            }
-                        }
                     }
 
 
@@ -374,6 +381,8 @@ namespace DatabaseSynchronizer
                         exeProcess = new System.Diagnostics.Process();
                         exeProcess.StartInfo = processStartInfo;
                         exeProcess.Start();
+                        exeProcess.BeginOutputReadLine();
+                        exeProcess.BeginErrorReadLine();
                         exeProcess.WaitForExit();
                     }
                     try
@@ -464,6 +473,8 @@ namespace DatabaseSynchronizer
                         exeProcess = new System.Diagnostics.Process();
                         exeProcess.StartInfo = processStartInfo;
                         exeProcess.Start();
+                        exeProcess.BeginOutputReadLine();
+                        exeProcess.BeginErrorReadLine();
                         exeProcess.WaitForExit();
 
                     }
@@ -506,6 +517,7 @@ namespace DatabaseSynchronizer
                         Process exeProcess1 = new Process();
                         exeProcess1.StartInfo = processStartInfo;
                         bool isStrt = exeProcess1.Start();
+                        exeProcess1.BeginOutputReadLine();
                         exeProcess1.WaitForExit();
 
                         processStartInfo = new ProcessStartInfo(StringTable.GetString(629922));
@@ -516,6 +528,7 @@ namespace DatabaseSynchronizer
                         exeProcess1 = new System.Diagnostics.Process();
                         exeProcess1.StartInfo = processStartInfo;
                         bool isStrt3 = exeProcess1.Start();
+                        exeProcess1.BeginOutputReadLine();
                         exeProcess1.WaitForExit();
 
                     }
@@ -533,6 +546,7 @@ namespace DatabaseSynchronizer
                         Process exeProcess11 = new Process();
                         exeProcess11.StartInfo = processStartInfo;
                         bool isStrt1 = exeProcess11.Start();
+                        exeProcess11.BeginOutputReadLine();
                         exeProcess11.WaitForExit();
 
                         processStartInfo = new ProcessStartInfo(StringTable.GetString(629922));
@@ -543,6 +557,7 @@ namespace DatabaseSynchronizer
                         exeProcess11 = new System.Diagnostics.Process();
                         exeProcess11.StartInfo = processStartInfo;
                         exeProcess11.Start();
+                        exeProcess11.BeginOutputReadLine();
                         exeProcess11.WaitForExit();
                     }
                     catch
@@ -564,6 +579,7 @@ namespace DatabaseSynchronizer
                             Process exeProcess1 = new Process();
                             exeProcess1.StartInfo = processStartInfo;
                             bool isStrt = exeProcess1.Start();
+                            exeProcess1.BeginOutputReadLine();
                             exeProcess1.WaitForExit();
 
                             processStartInfo = new ProcessStartInfo(StringTable.GetString(629922));
@@ -574,6 +590,7 @@ namespace DatabaseSynchronizer
                             exeProcess1 = new System.Diagnostics.Process();
                             exeProcess1.StartInfo = processStartInfo;
                             bool isStrt2 = exeProcess1.Start();
+                            exeProcess1.BeginOutputReadLine();
                             exeProcess1.WaitForExit();
                         }
                         catch
@@ -595,6 +612,7 @@ namespace DatabaseSynchronizer
                         Process exeProcess1 = new Process();
                         exeProcess1.StartInfo = processStartInfo;
                         bool x = exeProcess1.Start();
+                        exeProcess1.BeginOutputReadLine();
                     }
                     catch
                     {

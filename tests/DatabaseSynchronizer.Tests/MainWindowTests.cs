@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Data;
 using System.Diagnostics;
 using System.Linq;
@@ -225,6 +226,69 @@ namespace DatabaseSynchronizer.Tests
                 using (RegistryKey software = Registry.LocalMachine.OpenSubKey("Software", true))
                     foreach (string name in new[] { "UserName", "Password", "Instance", "ServerName", "MainDatabaseName", "ForceSetting", "DbSyncLoaderAutoRun", "CurrentProgramName", "DatabaseName" })
                         software.DeleteValue(name, false);
+            }
+        }
+
+        [Fact]
+        public void AutoUpdateIsOffWithoutTheSetupKey()
+        {
+            Assert.False(window.IsAutoUpdoate);
+        }
+
+        [Fact]
+        public void BackupIsDeletedOnlyOnceItIsZipped()
+        {
+            string backup = Path.Combine(Path.GetTempPath(), "dbsync-" + Guid.NewGuid().ToString("N") + ".Bak");
+            File.WriteAllText(backup, "backup");
+            try
+            {
+                Control<CheckBox>("zipCheckBox").Checked = false;
+                Call(window, "BackupWorkerDoWork", null, new DoWorkEventArgs(backup));
+                Assert.True(File.Exists(backup));
+
+                Control<CheckBox>("zipCheckBox").Checked = true;
+                Call(window, "BackupWorkerDoWork", null, new DoWorkEventArgs(backup));
+                Assert.True(File.Exists(backup + ".zip"));
+                Assert.False(File.Exists(backup));
+            }
+            finally
+            {
+                File.Delete(backup);
+                File.Delete(backup + ".zip");
+            }
+        }
+
+        [Fact]
+        public void BackupWithoutAnInstallFolderMakesTheBackUpFolderOnTheDriveOfTheBackupDir()
+        {
+            StandInDatabase database = new StandInDatabase();
+            StandInDatabase.Execute(database.Name, "CREATE TABLE companyconfig (valuename varchar(50), valuedata varchar(200)); "
+                + "INSERT INTO companyconfig VALUES ('BackupDir', '" + Path.Combine(Path.GetTempPath(), "ledger") + "')");
+            string data = Directory.GetDirectoryRoot(Path.GetTempPath()) + "TeltevelData";
+            bool existed = Directory.Exists(data);
+            string server = SetupLib.Server1, instance = SetupLib.Instance;
+            SetupLib.Server1 = StandInDatabase.Server;
+            SetupLib.Instance = "";
+            Control<RadioButton>("sqlLoginRadio").Checked = true;
+            Control<TextBox>("userBox").Text = "sa";
+            Control<TextBox>("passwordBox").Text = StandInDatabase.Password;
+            try
+            {
+                Call(window, "StartBackup", database.Name);
+                Assert.True(Directory.Exists(Path.Combine(data, "BackUp")));
+                // Lets the backup worker report its completion on this thread.
+                for (int i = 0; i < 20; i++)
+                {
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(50);
+                }
+            }
+            finally
+            {
+                SetupLib.Server1 = server;
+                SetupLib.Instance = instance;
+                if (!existed && Directory.Exists(data))
+                    Directory.Delete(data, true);
             }
         }
     }
