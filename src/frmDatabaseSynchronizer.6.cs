@@ -425,8 +425,8 @@ namespace DatabaseSynchronizer
 
 
         /// <summary>
-        /// While the run is unfinished, closing only hides the form by zeroing opacity and the base
-        /// handler is skipped, so the close goes ahead only after Finished is set.
+        /// While the run is unfinished, closing zeroes the opacity and skips the base handler; the
+        /// close itself is not cancelled.
         /// </summary>
         protected override void OnClosing(CancelEventArgs e)
         {
