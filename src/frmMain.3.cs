@@ -284,9 +284,9 @@ namespace DatabaseSynchronizer
                       StringTable.GetString( 2970 ) + Lib.DataLogicName + StringTable.GetString( 3100 ) + folder.TrimEnd( '\'' ) + @"\" + objectname +
                       StringTable.GetString( 637074 );
             // Without sqlServer nothing runs, and the else branch below tells the user.
-            var count = sqlServer == null ? null : DataTier.GetTableData( sql, sqlServer.Connection.GetConnectionString() );
             if ( sqlServer != null )
             {
+                var count = DataTier.GetTableData( sql, sqlServer.Connection.GetConnectionString() );
                 try
                 {
                     sql = StringTable.GetString( 633914 ) + objectname + StringTable.GetString( 1412 ) + objectname +
